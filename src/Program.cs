@@ -28,8 +28,7 @@ namespace MTS_API_Install
             }
 
             var mtsApi = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "MTS_API.exe");
-            // Any failure in the three steps is swallowed, so the tool exits quietly without
-            // reporting which step failed.
+            // Any failure in the three steps is printed, and left visible as on success.
             try
             {
                 UninstallOlderService();
@@ -41,8 +40,10 @@ namespace MTS_API_Install
                 // Leaves the console output visible for a few seconds before the window closes.
                 Thread.Sleep(4000);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                System.Console.WriteLine("Failed: " + e.Message);
+                Thread.Sleep(4000);
             }
         }
 
@@ -149,8 +150,11 @@ namespace MTS_API_Install
             // Both commands are run without checking the result, so a missing service (as on a
             // first install) just gives sc error text and the install goes on.
             Execute("sc stop " + serviceName, 0);
-            // The service is stopped before deletion; deleting a running service only marks it for
-            // removal until it stops.
+            // sc stop only asks the service to stop, so the stop is awaited before deletion; deleting
+            // a running service only marks it for removal until it stops.
+            if (ExistsService(serviceName))
+                using (ServiceController service = new ServiceController(serviceName))
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
             Execute("sc delete " + serviceName, 0);
             System.Console.WriteLine("Uninstall MTS_API End");
         }
@@ -177,9 +181,10 @@ namespace MTS_API_Install
         {
             System.Console.WriteLine("Install MTS_API Begin");
 
-            // sc requires a space after "binPath=" and "start="; the quotes keep a path with
-            // spaces as one argument.
-            Execute("sc create MTS_API binPath= \"" + serviceFilePath + "\" start= auto", 0);
+            // sc requires a space after "binPath=" and "start="; the outer quotes keep a path with
+            // spaces as one argument, and the escaped inner ones are stored with it, so that Windows
+            // does not read the unquoted path as a shorter program followed by arguments.
+            Execute("sc create MTS_API binPath= \"\\\"" + serviceFilePath + "\\\"\" start= auto", 0);
 
             System.Console.WriteLine("Install MTS_API End");
         }

@@ -2,8 +2,10 @@
 // Manager, which Mono leaves unimplemented on Linux; the csproj compiles it into the installer where
 // $(OS) is not Windows_NT. Only the members the installer uses. It keeps no state of its own: each
 // service is the record file that stubs/sc writes in $SCM_DIR (default /tmp/scm), with the lines
-// binPath=..., start=... and state=Stopped or state=Running.
+// binPath=..., start=... and state=Stopped, StopPending or Running. A quoted binPath is read as the
+// path inside the quotes, as Windows reads a service's image path.
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -13,10 +15,11 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StopPending = 3,
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         public ServiceController(string name)
         {
@@ -42,6 +45,8 @@ namespace System.ServiceProcess
         public void Start()
         {
             string binPath = Read("binPath");
+            if (binPath.StartsWith("\""))
+                binPath = binPath.Substring(1, binPath.IndexOf('"', 1) - 1);
             if (!File.Exists(binPath))
                 throw new InvalidOperationException("Cannot start service " + ServiceName + ": " + binPath + " does not exist.");
             File.WriteAllLines(RecordPath, File.ReadAllLines(RecordPath)

@@ -45,7 +45,8 @@ namespace MTS_API_Install.Tests
         [Fact]
         public void Reinstall_OverRunningOlderService_RecreatesAndStartsIt()
         {
-            // A space in the folder: the quoted binPath must keep the path as one argument.
+            // A space in the folder: binPath must keep the path as one argument and store it quoted.
+            // The running service stops a second after sc stop, which the installer must await.
             string dir = NewFolder("re install");
             string installer = CopyInstaller(dir);
             string mtsApi = Path.Combine(dir, "MTS_API.exe");
@@ -55,7 +56,7 @@ namespace MTS_API_Install.Tests
             string output = Run("mono", installer);
 
             Assert.Equal(Steps("Success"), Lines(output));
-            Assert.Equal(new[] { "binPath=" + mtsApi, "start=auto", "state=Running" }, File.ReadAllLines(Record));
+            Assert.Equal(new[] { "binPath=\"" + mtsApi + "\"", "start=auto", "state=Running" }, File.ReadAllLines(Record));
         }
 
         [Fact]
@@ -67,7 +68,7 @@ namespace MTS_API_Install.Tests
             string output = Run("mono", installer);
 
             Assert.Equal(Steps("Failed"), Lines(output));
-            Assert.Equal(new[] { "binPath=" + Path.Combine(dir, "MTS_API.exe"), "start=auto", "state=Stopped" },
+            Assert.Equal(new[] { "binPath=\"" + Path.Combine(dir, "MTS_API.exe") + "\"", "start=auto", "state=Stopped" },
                 File.ReadAllLines(Record));
         }
 
