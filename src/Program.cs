@@ -163,7 +163,7 @@ namespace MTS_API_Install
         /// Alternative install path through AssemblyInstaller in a transaction, logging to a file
         /// next to the executable.
         /// </summary>
-        private static void InstallService1(string serviceFilePath)
+        private static void InstallServiceWithAssemblyInstaller(string serviceFilePath)
         {
             System.Console.WriteLine("Install MTS_API Begin");
 
