@@ -167,9 +167,8 @@ namespace MTS_API_Install
         {
             System.Console.WriteLine("Install MTS_API Begin");
 
-            string[] args0 = new string[] { };
             TransactedInstaller ti = new TransactedInstaller();
-            AssemblyInstaller installer = new AssemblyInstaller(serviceFilePath, args0);
+            AssemblyInstaller installer = new AssemblyInstaller(serviceFilePath, new string[] { });
             ti.Installers.Add(installer);
 
             RunInSilence(ti, true);
